@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Xml;
 using KNmDesnoBD.ServiceReference;
 using Mono.Data.Sqlite;
@@ -31,6 +32,8 @@ namespace AppServer
             using (var host = new ServiceHost(typeof(Servidor)))
             {
                 host.AddServiceEndpoint(typeof(IAppServerService), binding, args[0]);
+                // el limite de Mono es de 10 sesiones a la vez
+                host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000 });
                 host.Open();
                 Console.WriteLine("AppServer escuchando en " + args[0]);
                 Console.In.ReadToEnd();
@@ -129,7 +132,8 @@ namespace AppServer
 
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
-            return Valor(Ejecutar((string)Data[0], cmd => cmd.ExecuteScalar()));
+            // sin consulta no hay valor
+            return (string)Data[0] == "" ? null : Valor(Ejecutar((string)Data[0], cmd => cmd.ExecuteScalar()));
         }
 
         public object AS_GetProviderNames()
