@@ -13,7 +13,7 @@ class Cliente
         string error;
         Console.WriteLine("ProgramLogin: " + kactus.ProgramLogin(new object[] { args[2], args[3], "CLIENTE" }, out datos, out error) + " " + error);
         Console.WriteLine("BuscarFechaServidor: " + kactus.BuscarFechaServidor());
-        kactus.EjecutarSQL(new object[] { "create table if not exists ciudades (codigo integer, nombre text)" }, out datos, out error);
+        kactus.EjecutarSQL(new object[] { "drop table if exists ciudades; create table ciudades (codigo integer, nombre text)" }, out datos, out error);
         kactus.EjecutarSQL(new object[] { "insert into ciudades values (1, 'Bogota'), (2, 'Lima')" }, out datos, out error);
         kactus.EjecutarSQL(new object[] { "select codigo, nombre from ciudades" }, out datos, out error);
         Console.WriteLine("EjecutarSQL: " + string.Join(" ", (object[])datos) + error);
