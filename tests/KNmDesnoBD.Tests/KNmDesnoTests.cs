@@ -1,5 +1,9 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KNmDesnoBD.Tests
@@ -40,6 +44,19 @@ namespace KNmDesnoBD.Tests
             var kactus = Conectar();
             Sql(kactus, "create table " + tabla + " (codigo integer unique, nombre text); insert into " + tabla + " values (1, 'uno'), (2, 'dos')");
             return kactus;
+        }
+
+        /// <summary>
+        /// CORRE accion CON 100 ms DE PLAZO MIENTRAS OTRA SESION OCUPA LA BASE DEL SERVIDOR, QUE LA ATIENDE DESPUES DEL TIMEOUT
+        /// </summary>
+        void FallaTrasUnTimeout(KNmDesno kactus, Action accion)
+        {
+            var otra = Conectar();
+            var ocupada = Task.Run(() => Sql(otra, "with recursive n(i) as (select 1 union all select i + 1 from n where i < 3000000) select count(*) from n"));
+            Thread.Sleep(200);
+            ((IContextChannel)typeof(KNmDesno).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kactus)).OperationTimeout = TimeSpan.FromMilliseconds(100);
+            Assert.Throws<COMException>(accion);
+            ocupada.Wait();
         }
 
         static object[] Generic(KNmDesno kactus, params object[] nombres)
@@ -127,7 +144,7 @@ namespace KNmDesnoBD.Tests
         }
 
         [Fact]
-        public void EjecutarSQL_devuelve_las_filas_y_el_error_de_SQLite()
+        public void EjecutarSQL_devuelve_las_filas_y_el_error_de_SQLite_y_no_repite_tras_un_timeout()
         {
             var kactus = ConTabla("sql");
             Assert.Equal(new object[] { 1L, "uno", 2L, "dos" }, Sql(kactus, "select codigo, nombre from sql order by codigo"));
@@ -136,6 +153,8 @@ namespace KNmDesnoBD.Tests
             Assert.Equal(1, kactus.EjecutarSQL(new object[] { "selec 1" }, out datos, out error));
             Assert.Empty((object[])datos);
             Assert.Contains("selec", error);
+            FallaTrasUnTimeout(kactus, () => kactus.EjecutarSQL(new object[] { "insert into sql values (3, 'tres')" }, out datos, out error));
+            Assert.Equal(new object[] { 3L }, Sql(kactus, "select count(*) from sql"));
         }
 
         [Fact]
@@ -167,7 +186,7 @@ namespace KNmDesnoBD.Tests
         }
 
         [Fact]
-        public void AS_ApplyUpdates_inserta_el_delta_y_cuenta_los_errores()
+        public void AS_ApplyUpdates_inserta_el_delta_y_cuenta_los_errores_y_no_lo_repite_tras_un_timeout()
         {
             var kactus = ConTabla("origen");
             Sql(kactus, "create table destino (codigo integer unique, nombre text)");
@@ -179,6 +198,9 @@ namespace KNmDesnoBD.Tests
             Assert.Equal(new object[] { 1L, "uno", 2L, "dos" }, Sql(kactus, "select * from destino order by codigo"));
             Assert.Contains("UNIQUE", (string)kactus.AS_ApplyUpdates("destino", delta, -1, out errores, ref propietario));
             Assert.Equal(2, errores);
+            Sql(kactus, "create table copia (codigo, nombre)");
+            FallaTrasUnTimeout(kactus, () => kactus.AS_ApplyUpdates("copia", delta, -1, out errores, ref propietario));
+            Assert.Equal(new object[] { 2L }, Sql(kactus, "select count(*) from copia"));
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace KNmDesnoBD
         #region KNmDesnoBD IMPLEMENTS
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
+            DateTime inicio = DateTime.UtcNow;
             try
             {
                 object o = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -77,7 +78,11 @@ namespace KNmDesnoBD
             }
                 catch (System.TimeoutException excep)
             {
+                // CUMPLIDO EL PLAZO, EL SERVIDOR PUDO HABER APLICADO YA EL DELTA: NO SE REPITE (ANTES DEL PLAZO SE CAYO EL CANAL)
+                bool vencido = DateTime.UtcNow - inicio >= ((IContextChannel)com).OperationTimeout;
                 InicializaServer();
+                if (vencido)
+                    throw new COMException(excep.GetType().FullName + Message);
                 object o = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (o == null)
                     return DBNull.Value;
@@ -434,6 +439,7 @@ namespace KNmDesnoBD
         /// <returns></returns>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
+            DateTime inicio = DateTime.UtcNow;
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
@@ -454,7 +460,11 @@ namespace KNmDesnoBD
             }
             catch (System.TimeoutException excep)
             {
+                // CUMPLIDO EL PLAZO, EL SERVIDOR PUDO HABER EJECUTADO YA LA SENTENCIA: NO SE REPITE (ANTES DEL PLAZO SE CAYO EL CANAL)
+                bool vencido = DateTime.UtcNow - inicio >= ((IContextChannel)com).OperationTimeout;
                 InicializaServer();
+                if (vencido)
+                    throw new COMException(excep.GetType().FullName + "  " + Message);
                 object[] _pDataIN = (object[])pDataIN;
                 object[] pOut;
                 int retorno = com.EjecutarSQL(_pDataIN, out pOut, out pStError);
