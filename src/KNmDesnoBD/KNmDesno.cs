@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.CodeDom.Compiler;
-using Microsoft.CSharp;
 using System.ServiceModel;
 using KNmDesnoBD.ServiceReference;
 using Midas;
@@ -392,8 +390,7 @@ namespace KNmDesnoBD
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
-                int retorno = com.GenerarRMT(_pDataIN);
-                return retorno;
+                return com.GenerarRMT(_pDataIN);
             }
             catch (FaultException ex) { throw new COMException(ex.Message); }
             catch (System.ServiceModel.CommunicationException e1)
